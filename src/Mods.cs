@@ -409,12 +409,12 @@ namespace VelriRel
         private static AudioClip LoadWav(string path, string name)
         {
             var raw = File.ReadAllBytes(path);
-            if (raw.Length < 44 || raw[0] != 82 || raw[8] != 87)
+            if (raw.Length < 44 || raw[0] != 'R' || raw[8] != 'W')
                 throw new Exception(Path.GetFileName(path) + " is not a WAV file.");
             // Chunk scanning starts after the 12-byte RIFF header.
             var i = 12;
             var rate = 0;
-            var format = 0;
+            var channels = 0;
             var bits = 0;
             while (i + 8 <= raw.Length)
             {
@@ -426,15 +426,15 @@ namespace VelriRel
                     break;
                 if (id == "fmt ")
                 {
-                    format = BitConverter.ToInt16(raw, i + 10);
+                    channels = BitConverter.ToInt16(raw, i + 10);
                     rate = BitConverter.ToInt32(raw, i + 12);
                     bits = BitConverter.ToInt16(raw, i + 22);
                 }
                 else if (id == "data")
                 {
-                    // A "fmt " chunk must come before "data"; otherwise format and bits are still
-                    // 0 and the file is rejected.
-                    if (format != 1 || bits != 16 || rate <= 0 || size <= 0 || i + 8 + size > raw.Length)
+                    // A "fmt " chunk must come before "data"; otherwise channels and bits are
+                    // still 0 and the file is rejected.
+                    if (channels != 1 || bits != 16 || rate <= 0 || size <= 0 || i + 8 + size > raw.Length)
                         throw new Exception("Sound must be 16-bit mono PCM.");
                     var samples = new float[size / 2];
                     for (var n = 0; n < samples.Length; n++)
