@@ -206,7 +206,7 @@ namespace VelriRel
             throw new Exception("No plain tiny valuable found to use as a physics template.");
         }
 
-        private static Vector3 V(float[] a)
+        private static Vector3 ToVector3(float[] a)
         {
             if (a == null || a.Length != 3)
                 throw new Exception("Expected a 3-number vector.");
@@ -316,9 +316,9 @@ namespace VelriRel
                 obj.AddComponent<MeshFilter>().sharedMesh = mesh;
                 obj.AddComponent<MeshRenderer>().sharedMaterial = instrumentMaterial;
                 transforms[i] = obj.transform;
-                player.home[i] = V(spec.pivot);
-                player.slide[i] = V(spec.slide);
-                player.rotate[i] = V(spec.rotate);
+                player.home[i] = ToVector3(spec.pivot);
+                player.slide[i] = ToVector3(spec.slide);
+                player.rotate[i] = ToVector3(spec.rotate);
                 player.slidePeriod[i] = spec.slidePeriod;
                 player.rotatePeriod[i] = spec.rotatePeriod;
                 player.phase[i] = spec.phase;
